@@ -1023,6 +1023,9 @@ namespace DinguPet
             // clients.
             if (!caido) return;
             caido = false;
+            // On the host, EstadoClientRpc already reads caido as false and skips the get-up
+            // sound, so the host plays it here.
+            Tocar(creatureVoice, "levantar", Plugin.effectsVolume.Value, true);
             tempoDesdeLevantou = 0f;
             posMarcada = transform.position;
             Plugin.Log.LogInfo($"[Dingu] levantou ({motivo})");

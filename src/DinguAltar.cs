@@ -283,8 +283,10 @@ namespace DinguPet
                   && Mathf.Abs(hit.position.y - transform.position.y) < 0.8f;
             // Once landed, the search widens to 2.5, 6 and 14 with no height check.
             if (!ok && sor.shipHasLanded)
+            {
                 foreach (float raio in new[] { 2.5f, 6f, 14f })
                     if (NavMesh.SamplePosition(topoPos, out hit, raio, -1)) { ok = true; break; }
+            }
             // a nave ainda desce: acorda A BORDO, fora da Company
             else if (!ok && !sor.shipHasLanded && !EhCompany(sor) && PontoABordo(sor, out var idx, out var dir))
             {
