@@ -53,7 +53,8 @@ public sealed class Host
         foreach (Type t in plugin.GetTypes().Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null))
             Load(t, plugin.Location);
         world = new World(mods.Contains("tme"), mods.Contains("lea"));
-        Wait(FrameTime);
+        // the first frames start everything, and what the save spawns
+        Wait(2 * FrameTime);
     }
 
     public void Run(string line)
