@@ -26,9 +26,8 @@ namespace UnityEngine
 
     public enum HumanBodyBones
     {
-        Hips, LeftUpperLeg, RightUpperLeg, LeftLowerLeg, RightLowerLeg, LeftFoot, RightFoot, Spine, Chest,
-        Neck, Head, LeftShoulder, RightShoulder, LeftUpperArm, RightUpperArm, LeftLowerArm, RightLowerArm,
-        LeftHand, RightHand, UpperChest = 54
+        Hips, LeftUpperLeg, RightUpperLeg, LeftFoot, RightFoot, Spine, Chest, UpperChest, Head,
+        LeftUpperArm, RightUpperArm, LeftHand, RightHand
     }
 
     public class Animator : Behaviour
@@ -76,14 +75,12 @@ namespace UnityEngine
 
         public void SetFloat(int id, float value) => Set(id, value);
         public void SetBool(int id, bool value) => Set(id, value ? 1f : 0f);
-        public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
         public void SetInteger(string name, int value) => Set(StringToHash(name), value);
         public void SetTrigger(int id)
         {
             Set(id, 1f);
             triggers.Add(id);
         }
-        public float GetFloat(int id) => Get(id);
         public bool GetBool(int id) => Get(id) != 0f;
         public int GetInteger(string name) => (int)Get(StringToHash(name));
 

@@ -19,7 +19,6 @@ namespace UnityEngine
         internal bool destroyed;
 
         public virtual string name { get; set; }
-        public int GetInstanceID() => id;
 
         private static bool Dead(Object o) => o is null || o.destroyed;
         public static bool operator ==(Object a, Object b) => Dead(a) || Dead(b) ? Dead(a) && Dead(b) : ReferenceEquals(a, b);
@@ -34,42 +33,21 @@ namespace UnityEngine
             if (o) GameLoop.Destroy(o);
         }
 
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
+        public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
         {
-            T copy = Instantiate(original, null, false);
-            Transform t = copy is GameObject g ? g.transform : ((Component)(Object)copy).transform;
-            t.position = position;
-            t.rotation = rotation;
-            GameLoop.RegisterTree(t.gameObject);
+            GameObject copy = Cloner.Clone(original, new Dictionary<Object, Object>());
+            copy.name = original.name + "(Clone)";
+            copy.source = original.source ?? original;
+            copy.transform.position = position;
+            copy.transform.rotation = rotation;
+            GameLoop.RegisterTree(copy);
             return copy;
-        }
-
-        public static T Instantiate<T>(T original, Transform parent) where T : Object
-        {
-            T copy = Instantiate(original, parent, false);
-            GameLoop.RegisterTree(copy is GameObject g ? g : ((Component)(Object)copy).gameObject);
-            return copy;
-        }
-
-        private static T Instantiate<T>(T original, Transform parent, bool _) where T : Object
-        {
-            GameObject source = original is GameObject g ? g : ((Component)(Object)original).gameObject;
-            var map = new Dictionary<Object, Object>();
-            GameObject copy = Cloner.Clone(source, map);
-            copy.name = source.name + "(Clone)";
-            copy.source = source.source ?? source;
-            if (parent != null) copy.transform.SetParent(parent, false);
-            return (T)map[original];
         }
 
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
 
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object =>
             GameLoop.Live.OfType<T>().Where(c => includeInactive || ((Component)(Object)c).gameObject.activeInHierarchy).ToArray();
-
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
     }
 
     public class ScriptableObject : Object
@@ -87,8 +65,6 @@ namespace UnityEngine
         public int layer;
         public string tag = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -98,8 +74,7 @@ namespace UnityEngine
 
         public Transform transform { get; }
         public bool activeSelf { get; internal set; } = true;
-        public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public GameObject gameObject => this;
+        public bool activeInHierarchy => activeSelf && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
 
         public void SetActive(bool on)
         {
@@ -167,7 +142,6 @@ namespace UnityEngine
     {
         [SerializeField] private bool m_Enabled = true;
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
-        public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -185,20 +159,12 @@ namespace UnityEngine
         internal MonoBehaviour owner;
         internal IEnumerator routine;
         internal bool stopped;
-        internal float resumeAt;
-    }
-
-    public class WaitForSeconds
-    {
-        internal readonly float seconds;
-        public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
 
     public static class Time
     {
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
-        public static int frameCount { get; internal set; }
     }
 
     public static class Application
@@ -213,7 +179,6 @@ namespace UnityEngine
         public static Action<string> Sink = Console.WriteLine;
         public static void Log(object message) => Sink?.Invoke(message?.ToString());
         public static void LogWarning(object message) => Log("warning: " + message);
-        public static void LogError(object message) => Log("error: " + message);
         public static void LogException(Exception e) => Log("exception: " + e);
     }
 
@@ -364,12 +329,14 @@ namespace UnityEngine
 
         private static void Step(Coroutine c)
         {
-            if (c.stopped || !c.owner || !c.owner.gameObject.activeInHierarchy || Time.time < c.resumeAt) return;
-            bool more;
-            try { more = c.routine.MoveNext(); }
-            catch (Exception e) { Debug.LogException(e); more = false; }
-            if (!more) c.stopped = true;
-            else if (c.routine.Current is WaitForSeconds w) c.resumeAt = Time.time + w.seconds;
+            // each yield waits a frame
+            if (c.stopped || !c.owner || !c.owner.gameObject.activeInHierarchy) return;
+            try { c.stopped = !c.routine.MoveNext(); }
+            catch (Exception e)
+            {
+                Debug.LogException(e);
+                c.stopped = true;
+            }
         }
 
         internal static void Destroy(Object o) => doomed.Add(o);
@@ -382,7 +349,6 @@ namespace UnityEngine
         {
             Time.deltaTime = dt;
             Time.time += dt;
-            Time.frameCount++;
             Reap();
             Component[] now = live.ToArray();
             foreach (Component c in now)

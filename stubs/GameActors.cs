@@ -228,15 +228,12 @@ public class InteractTrigger : MonoBehaviour
 {
     public string hoverTip = "Use : [E]", holdTip = "";
     public Sprite hoverIcon, disabledHoverIcon;
-    public bool interactable = true, holdInteraction;
+    public bool holdInteraction;
     public float timeToHold = 0.5f;
     public InteractEvent onInteract = new InteractEvent();
 
     /// <summary>The player's press, or the end of his hold when holdInteraction is set.</summary>
-    public void Interact(Transform playerTransform)
-    {
-        if (interactable) onInteract.Invoke(playerTransform.GetComponent<PlayerControllerB>());
-    }
+    public void Interact(Transform playerTransform) => onInteract.Invoke(playerTransform.GetComponent<PlayerControllerB>());
 }
 
 public class HUDManager : MonoBehaviour

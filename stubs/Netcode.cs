@@ -69,7 +69,7 @@ namespace Unity.Netcode
         public NetworkObjectReference(NetworkObject networkObject) { target = networkObject; }
         public static implicit operator NetworkObjectReference(NetworkObject networkObject) => new NetworkObjectReference(networkObject);
 
-        public bool TryGet(out NetworkObject networkObject, NetworkManager networkManager = null)
+        public bool TryGet(out NetworkObject networkObject)
         {
             networkObject = target != null && target.IsSpawned ? target : null;
             return networkObject != null;

@@ -13,10 +13,10 @@ namespace UnityEngine
         public Collider collider;
     }
 
-    public class Collider : Behaviour
+    public abstract class Collider : Behaviour
     {
         public bool isTrigger;
-        public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
+        public abstract Bounds bounds { get; }
     }
 
     public class BoxCollider : Collider

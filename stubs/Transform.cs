@@ -18,9 +18,7 @@ namespace UnityEngine
         public Vector3 localPosition { get; set; }
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
-        public Transform parent { get => parentTransform; set => SetParent(value, true); }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
+        public Transform parent => parentTransform;
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         public Vector3 lossyScale => parentTransform is null ? localScale : Vector3.Scale(parentTransform.lossyScale, localScale);
@@ -37,7 +35,7 @@ namespace UnityEngine
             set => localRotation = parentTransform is null ? value : Quaternion.Inverse(parentTransform.rotation) * value;
         }
 
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 eulerAngles => rotation.eulerAngles;
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
