@@ -35,7 +35,7 @@ namespace UnityEngine
 
         public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
         {
-            GameObject copy = Cloner.Clone(original, new Dictionary<Object, Object>());
+            GameObject copy = Cloner.Clone(original);
             copy.name = original.name + "(Clone)";
             copy.source = original.source ?? original;
             copy.transform.position = position;
@@ -63,7 +63,6 @@ namespace UnityEngine
         /// <summary>The prefab this object was cloned from.</summary>
         internal GameObject source;
         public int layer;
-        public string tag = "Untagged";
 
         public GameObject(string name)
         {
@@ -186,8 +185,9 @@ namespace UnityEngine
     /// references inside the tree pointing at the copies.</summary>
     internal static class Cloner
     {
-        internal static GameObject Clone(GameObject source, Dictionary<Object, Object> map)
+        internal static GameObject Clone(GameObject source)
         {
+            var map = new Dictionary<Object, Object>();
             var pairs = new List<(Component from, Component to)>();
             GameObject copy = Copy(source, map, pairs);
             foreach (var (from, to) in pairs) CopyFields(from, to, map);
@@ -196,7 +196,7 @@ namespace UnityEngine
 
         private static GameObject Copy(GameObject g, Dictionary<Object, Object> map, List<(Component, Component)> pairs)
         {
-            var n = new GameObject(g.name) { layer = g.layer, tag = g.tag, activeSelf = g.activeSelf };
+            var n = new GameObject(g.name) { layer = g.layer, activeSelf = g.activeSelf };
             n.transform.localPosition = g.transform.localPosition;
             n.transform.localRotation = g.transform.localRotation;
             n.transform.localScale = g.transform.localScale;
@@ -213,7 +213,7 @@ namespace UnityEngine
             return n;
         }
 
-        internal static void CopyFields(object from, object to, Dictionary<Object, Object> map)
+        private static void CopyFields(object from, object to, Dictionary<Object, Object> map)
         {
             for (Type t = from.GetType(); t != typeof(Component) && t != typeof(object); t = t.BaseType)
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
@@ -237,13 +237,6 @@ namespace UnityEngine
                 for (int i = 0; i < b.Length; i++)
                     if (Remap(a.GetValue(i), map, out object e)) b.SetValue(e, i);
                 r = b;
-                return true;
-            }
-            if (v is IList list && v.GetType().IsGenericType)
-            {
-                var l = (IList)Activator.CreateInstance(v.GetType());
-                foreach (object e in list) l.Add(Remap(e, map, out object x) ? x : e);
-                r = l;
                 return true;
             }
             return false;
