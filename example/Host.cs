@@ -145,7 +145,7 @@ public sealed class Host
             case "stop": Emote(P(w[1]), null); break;
             case "bone":
                 Transform body = P(w[1]).transform;
-                World.Bone(body, w[2]).position = body.TransformPoint(V(w, 3));
+                DinguPet.Plugin.AcharFundo(body, w[2]).position = body.TransformPoint(V(w, 3));
                 break;
             case "hit":
                 if (dingu == null) throw new ArgumentException("Dingu is asleep, nothing to hit");
@@ -186,7 +186,7 @@ public sealed class Host
     private void Grab(PlayerControllerB p, GrabbableObject item)
     {
         if (p.currentlyHeldObjectServer != null) p.DiscardHeldObject();
-        item.parentObject = World.Bone(p.transform, "hand.R");
+        item.parentObject = DinguPet.Plugin.AcharFundo(p.transform, "hand.R");
         item.isHeld = true;
         item.hasHitGround = true;
         item.playerHeldBy = p;

@@ -3,7 +3,6 @@
 // ground near the ship; and what the players do in it.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using GameNetcodeStuff;
 using TooManyEmotes;
 using Unity.Netcode;
@@ -166,12 +165,9 @@ public sealed class World
             (HumanBodyBones.LeftUpperLeg, "thigh.L"), (HumanBodyBones.RightUpperLeg, "thigh.R"),
             (HumanBodyBones.LeftFoot, "foot.L"), (HumanBodyBones.RightFoot, "foot.R")
         };
-        foreach ((HumanBodyBones bone, string name) in map) a.MapBone(bone, Bone(player.transform, name));
+        foreach ((HumanBodyBones bone, string name) in map) a.MapBone(bone, DinguPet.Plugin.AcharFundo(player.transform, name));
         return a;
     }
-
-    public static Transform Bone(Transform root, string name) =>
-        root.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == name);
 
     /// <summary>The moon the ship goes to: its level and walkable ground.</summary>
     public void Land(bool company)
