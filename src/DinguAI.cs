@@ -1526,6 +1526,8 @@ namespace DinguPet
             if (heldItem != null)
                 LargarDoServidor("botão do altar: cai onde ele estava", transform.position + Vector3.up * 0.3f);
 
+            // As in Levantar, the host plays the get-up sound itself.
+            if (caido) Tocar(creatureVoice, "levantar", Plugin.effectsVolume.Value, true);
             caido = false;
             tempoCaido = 0f;
             tempoDesdeLevantou = 0f;
