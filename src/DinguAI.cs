@@ -87,6 +87,7 @@ namespace DinguPet
 
         bool ficar;
         bool caido;
+        bool caidoAvisado;  // caido como o último EstadoClientRpc o trouxe
         Transform ancora;   // ponto do item
         Transform virar;    // pivô da rolagem do tombo
         /// <summary>
@@ -1023,9 +1024,6 @@ namespace DinguPet
             // clients.
             if (!caido) return;
             caido = false;
-            // On the host, EstadoClientRpc already reads caido as false and skips the get-up
-            // sound, so the host plays it here.
-            Tocar(creatureVoice, "levantar", Plugin.effectsVolume.Value, true);
             tempoDesdeLevantou = 0f;
             posMarcada = transform.position;
             Plugin.Log.LogInfo($"[Dingu] levantou ({motivo})");
@@ -1074,8 +1072,10 @@ namespace DinguPet
             // Runs on the host too, so guiaIndice and ficar stay consistent there.
             guiaIndice = jogadorGuia;
             ficar = ficando;
-            bool estavaCaido = caido;
-            caido = deCostas;
+            // Compared with the last message, not with caido: on the host the server has already
+            // cleared caido.
+            bool estavaCaido = caidoAvisado;
+            caido = caidoAvisado = deCostas;
             // The get-up sound plays only on the transition from fallen to standing, not on
             // repeated state messages.
             if (estavaCaido && !caido)
@@ -1526,8 +1526,6 @@ namespace DinguPet
             if (heldItem != null)
                 LargarDoServidor("botão do altar: cai onde ele estava", transform.position + Vector3.up * 0.3f);
 
-            // As in Levantar, the host plays the get-up sound itself.
-            if (caido) Tocar(creatureVoice, "levantar", Plugin.effectsVolume.Value, true);
             caido = false;
             tempoCaido = 0f;
             tempoDesdeLevantou = 0f;
