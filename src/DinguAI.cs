@@ -114,7 +114,7 @@ namespace DinguPet
         /// <summary>
         /// Only MudarEstado writes this. Pensar reads it to spin in place while searching.
         /// </summary>
-        DinguAI.Estado estado;
+        Estado estado;
 
         /// <summary>
         /// Server-side reference to the guide. Clients know the guide only as guiaIndice.
@@ -283,8 +283,8 @@ namespace DinguPet
             if (!IsServer)
             {
                 PedirEstadoServerRpc(); // entrou no meio da sessão: sincroniza com o host
-                int me0 = System.Array.IndexOf(Jogadores, GameNetworkManager.Instance?.localPlayerController);
-                if (me0 >= 0) VersaoServerRpc(me0, VersaoProtocolo);
+                int meu = Array.IndexOf(Jogadores, GameNetworkManager.Instance?.localPlayerController);
+                if (meu >= 0) VersaoServerRpc(meu, VersaoProtocolo);
             }
         }
 
@@ -324,8 +324,8 @@ namespace DinguPet
         public override void Update()
         {
             base.Update();
-            var som = StartOfRound.Instance;
-            if (som == null) return;
+            var sor = StartOfRound.Instance;
+            if (sor == null) return;
 
             // While aboard, the server drives DoAIInterval from its own countdown, once every
             // AIIntervalTime.
@@ -335,7 +335,7 @@ namespace DinguPet
                 if (bordoTimer <= 0f) { bordoTimer = AIIntervalTime; DoAIInterval(); }
             }
 
-            var sala = som.shipInnerRoomBounds;
+            var sala = sor.shipInnerRoomBounds;
             // Recomputed each frame from the ship room's collider bounds, on every peer.
             isInsidePlayerShip = sala != null && sala.bounds.Contains(transform.position);
             // On the server, each crossing of the ship boundary rearms the in-ship drop. It
@@ -388,10 +388,10 @@ namespace DinguPet
             // Runs after Update, so while aboard the dog's position always comes from the ship
             // transform and not from the agent.
             if (!aBordo) return;
-            var som = StartOfRound.Instance;
-            var lanca = som != null ? som.elevatorTransform : null;
-            if (lanca == null) return;
-            transform.position = lanca.TransformPoint(bordoLocal);
+            var sor = StartOfRound.Instance;
+            var nave = sor != null ? sor.elevatorTransform : null;
+            if (nave == null) return;
+            transform.position = nave.TransformPoint(bordoLocal);
             PlayerControllerB alvo = guiaIndice >= 0 && guiaIndice < Jogadores.Length
                                      ? Jogadores[guiaIndice] : null;
             if (alvo != null)
@@ -440,7 +440,7 @@ namespace DinguPet
 
         void PensarABordo()
         {
-            var som = StartOfRound.Instance;
+            var sor = StartOfRound.Instance;
             // A dead or disconnected guide is dropped before a new one is chosen.
             if (guia != null && !Vivo(guia)) guia = null;
 
@@ -461,7 +461,7 @@ namespace DinguPet
             MudarEstado(guia == null ? Estado.Procurando : Estado.Parado);
 
             // Espera a nave pousar ou parar antes de desembarcar.
-            bool pousou = som.shipHasLanded;
+            bool pousou = sor.shipHasLanded;
             // Disembarks only once the ship has landed or DinguAltar.NaveParada(0.5f) holds. Until
             // then the dog keeps riding.
             if (!pousou && !DinguAltar.NaveParada(0.5f)) return;
@@ -500,9 +500,9 @@ namespace DinguPet
             // -1 when DinguAltar.PortasEm has never been set. The value is only used in the log
             // line.
             float portas = DinguAltar.PortasEm >= 0f ? Time.time - DinguAltar.PortasEm : -1f;
-            var lanca = StartOfRound.Instance.elevatorTransform;
+            var nave = StartOfRound.Instance.elevatorTransform;
             Plugin.Log.LogInfo($"[Dingu] desceu da nave para o NavMesh em {pos}: a nave parou {portas:F1} s depois de liberar as portas " +
-                               $"(desceu {(lanca != null ? DinguAltar.NaveYNasPortas - lanca.position.y : 0f):F1} m; shipHasLanded={StartOfRound.Instance.shipHasLanded})");
+                               $"(desceu {(nave != null ? DinguAltar.NaveYNasPortas - nave.position.y : 0f):F1} m; shipHasLanded={StartOfRound.Instance.shipHasLanded})");
         }
 
         void AnimarQueda()
@@ -622,7 +622,7 @@ namespace DinguPet
             if (eu == null) return;
             // The local player's slot, compared with guiaIndice to decide which command the prompt
             // offers.
-            int meu = System.Array.IndexOf(Jogadores, eu);
+            int meu = Array.IndexOf(Jogadores, eu);
             bool segurando = eu.isHoldingObject && eu.currentlyHeldObjectServer != null;
 
             // Priority: help up while fallen, then give when the player holds something and the
@@ -682,7 +682,7 @@ namespace DinguPet
             if (aBordo)
             {
                 // Exceptions are logged rather than thrown, so positions still sync afterwards.
-                try { PensarABordo(); } catch (System.Exception e) { Plugin.Log.LogError($"[Dingu] IA a bordo: {e}"); }
+                try { PensarABordo(); } catch (Exception e) { Plugin.Log.LogError($"[Dingu] IA a bordo: {e}"); }
                 if (aBordo) SyncPositionToClients();
                 return;
             }
@@ -705,7 +705,7 @@ namespace DinguPet
                 TalvezCantar();
                 TalvezLargarNaNave();
             }
-            catch (System.Exception e) { Plugin.Log.LogError($"[Dingu] IA: {e}"); }
+            catch (Exception e) { Plugin.Log.LogError($"[Dingu] IA: {e}"); }
             base.DoAIInterval();
         }
 
@@ -1046,7 +1046,7 @@ namespace DinguPet
             VozDoAviso(aviso);
             // Sends the guide's index (-1 when there is none), stay mode and the fall flag, so
             // every client rebuilds the same state from one message.
-            EstadoClientRpc(guia != null ? System.Array.IndexOf(Jogadores, guia) : -1, ficar, caido, (int)aviso);
+            EstadoClientRpc(guia != null ? Array.IndexOf(Jogadores, guia) : -1, ficar, caido, (int)aviso);
         }
 
         void VozDoAviso(Aviso aviso)
@@ -1142,7 +1142,7 @@ namespace DinguPet
             // peers already holding that item, so repeats do nothing there.
             EnviarEstado(Aviso.Nenhum);
             if (heldItem != null) PegarItemClientRpc(heldItem.NetworkObject);
-            if (dancando && guia != null) DancarClientRpc(System.Array.IndexOf(Jogadores, guia));
+            if (dancando && guia != null) DancarClientRpc(Array.IndexOf(Jogadores, guia));
             if (aBordo) BordoClientRpc(true, bordoLocal);
         }
 
@@ -1202,7 +1202,7 @@ namespace DinguPet
             posGuiaAnt = posGuia;
             velGuia = Mathf.Lerp(velGuia, passo.magnitude / AIIntervalTime, 0.5f);
 
-            int gi = System.Array.IndexOf(Jogadores, guia);
+            int gi = Array.IndexOf(Jogadores, guia);
             bool emEmote = emotes.ContainsKey(gi);
             bool mesmoLado = guia.isInsideFactory == !isOutside;
             // Hysteresis: a dance starts only below 0.6 m/s of guide speed but ends only above 1.2
@@ -1229,7 +1229,7 @@ namespace DinguPet
             // rate, so the dog falls over mid-dance.
             if (tempoDancando > 45f && minutos > 0f && Random.value < 3f / (minutos * 60f) * AIIntervalTime)
             {
-                PararDanca("dançou demais e caiu de costas (DD5)");
+                PararDanca("dançou demais e caiu de costas");
                 Cair();
                 return true;
             }
@@ -1397,13 +1397,13 @@ namespace DinguPet
             guiaEstavaDentro = p.isInsideFactory;
             porta = null;
             tempoSemProgresso = 0f;
-            Plugin.Log.LogInfo($"[Dingu] guia = {p.playerUsername} (#{System.Array.IndexOf(Jogadores, p)}, {motivo})");
+            Plugin.Log.LogInfo($"[Dingu] guia = {p.playerUsername} (#{Array.IndexOf(Jogadores, p)}, {motivo})");
             EnviarEstado(aviso);
         }
 
         void OnInteract(PlayerControllerB p)
         {
-            int jogador = System.Array.IndexOf(Jogadores, p);
+            int jogador = Array.IndexOf(Jogadores, p);
             // Runs on the interacting player's peer. Players not found in the slot array are
             // ignored.
             if (jogador < 0) return;
@@ -1451,7 +1451,7 @@ namespace DinguPet
         public void FicarServerRpc(int jogador, bool ficando)
         {
             // Ignored unless the sender is the current guide and the dog is standing.
-            if (guia == null || System.Array.IndexOf(Jogadores, guia) != jogador || caido) return;
+            if (guia == null || Array.IndexOf(Jogadores, guia) != jogador || caido) return;
             ficar = ficando;
             Plugin.Log.LogInfo($"[Dingu] {(ficar ? "fica aqui" : "volta a seguir")} ({guia.playerUsername})");
             EnviarEstado(ficar ? Aviso.Ficando : Aviso.Seguindo);
@@ -1459,7 +1459,7 @@ namespace DinguPet
 
         public void ChamarDoLocal(PlayerControllerB local)
         {
-            int jogador = System.Array.IndexOf(Jogadores, local);
+            int jogador = Array.IndexOf(Jogadores, local);
             if (jogador >= 0) ChamarServerRpc(jogador);
         }
 
@@ -1730,17 +1730,17 @@ namespace DinguPet
         {
             chao = default;
             onde = null;
-            var som = StartOfRound.Instance;
-            if (som == null || som.shipInnerRoomBounds == null || heldItem == null) return false;
+            var sor = StartOfRound.Instance;
+            if (sor == null || sor.shipInnerRoomBounds == null || heldItem == null) return false;
 
-            var bounds = som.shipInnerRoomBounds.bounds;
-            var estrita = som.shipStrictInnerRoomBounds != null
-                          ? (Bounds?)som.shipStrictInnerRoomBounds.bounds : null;
+            var bounds = sor.shipInnerRoomBounds.bounds;
+            var estrita = sor.shipStrictInnerRoomBounds != null
+                          ? (Bounds?)sor.shipStrictInnerRoomBounds.bounds : null;
 
             Vector3 pes = transform.position;
             Vector3 boca = pes + Vector3.up * 0.5f;
             Vector3 frente = Vector3.ProjectOnPlane(transform.forward, Vector3.up).normalized;
-            Vector3 meio = (som.middleOfShipNode != null ? som.middleOfShipNode.position : bounds.center) - pes;
+            Vector3 meio = (sor.middleOfShipNode != null ? sor.middleOfShipNode.position : bounds.center) - pes;
             meio.y = 0f;
             float distMeio = meio.magnitude;
 
@@ -1783,9 +1783,9 @@ namespace DinguPet
         {
             // Formats a collider's bounds for the log, or "nenhuma" when the collider is missing.
             string B(Collider e) => e == null ? "nenhuma" : $"{e.bounds.min:F1}..{e.bounds.max:F1}";
-            var som = StartOfRound.Instance;
-            var portaNave = som.shipDoorNode;
-            return $"Dingu {transform.position:F1}, sala {B(som.shipInnerRoomBounds)}, estrita {B(som.shipStrictInnerRoomBounds)}, "
+            var sor = StartOfRound.Instance;
+            var portaNave = sor.shipDoorNode;
+            return $"Dingu {transform.position:F1}, sala {B(sor.shipInnerRoomBounds)}, estrita {B(sor.shipStrictInnerRoomBounds)}, "
                    + "porta " + (portaNave != null ? portaNave.position.ToString("F1") : "?");
         }
 
@@ -1842,12 +1842,12 @@ namespace DinguPet
             if (item == null) return;
             try
             {
-                var som = StartOfRound.Instance;
+                var sor = StartOfRound.Instance;
                 item.parentObject = null;
                 // Only a forced carry moves the item to 0.3 m above the target. A normal drop
                 // falls from wherever the mouth is.
                 if (levarAte) item.transform.position = chao + Vector3.up * 0.3f;
-                item.transform.SetParent(naNave ? som.elevatorTransform : som.propsContainer, true);
+                item.transform.SetParent(naNave ? sor.elevatorTransform : sor.propsContainer, true);
                 SetItemInElevatorNonPlayer(naNave, naNave, item);
                 item.EnablePhysics(true);
                 item.isHeldByEnemy = false;
@@ -1865,7 +1865,7 @@ namespace DinguPet
                 if (creatureAnimator != null && !levarAte) creatureAnimator.SetTrigger(pEntregar);
                 if (!levarAte) Tocar(creatureSFX, "mandibula", Plugin.effectsVolume.Value);
             }
-            catch (System.Exception e) { Plugin.Log.LogError($"[Dingu] largar: {e}"); }
+            catch (Exception e) { Plugin.Log.LogError($"[Dingu] largar: {e}"); }
         }
 
         /// <summary>
@@ -1932,7 +1932,7 @@ namespace DinguPet
         EntranceTeleport PortaMaisProxima(Vector3 pos, bool ladoDentro)
         {
             // The door list is rebuilt when empty or when any cached door was destroyed.
-            if (portas == null || portas.Length == 0 || System.Array.Exists(portas, x => x == null))
+            if (portas == null || portas.Length == 0 || Array.Exists(portas, x => x == null))
                 portas = FindObjectsOfType<EntranceTeleport>();
             EntranceTeleport melhor = null;
             float melhorDist = float.MaxValue;
