@@ -133,16 +133,16 @@ namespace DinguPet
             // Organ style skips the category folders and goes straight to the generic clip.
             AudioClip cl = Plugin.voiceStyle.Value == VoiceStyle.Organ ? null
                 : Plugin.Som(Grupo[categoria], indice);      // sotaque (pasta) com takes
-            if (cl == null) cl = Plugin.Som("fala", indice);           // fala genérica (plano antigo)
-            float depois = Plugin.voiceVolume.Value;
-            if (cl == null || depois <= 0) return;
+            if (cl == null) cl = Plugin.Som("fala", indice);           // fala genérica
+            float volume = Plugin.voiceVolume.Value;
+            if (cl == null || volume <= 0) return;
             int prioM = Prioridade(cat);
             // Fala local mais importante ainda tocando: não atropela.
             if (fonte.isPlaying && Time.time < fimLocal && prioM < prioLocal) return;
             // Stop first so a new line restarts the source instead of continuing the old clip.
-            fonte.Stop(); fonte.clip = cl; fonte.volume = depois; fonte.pitch = 1; fonte.Play();
+            fonte.Stop(); fonte.clip = cl; fonte.volume = volume; fonte.pitch = 1; fonte.Play();
             // o mesmo som sai no walkie
-            WalkieTalkie.TransmitOneShotAudio(fonte, cl, depois);
+            WalkieTalkie.TransmitOneShotAudio(fonte, cl, volume);
             // Local end time, read by the priority check above and by Update to end the gesture.
             fimLocal = Time.time + cl.length;
             prioLocal = prioM;
