@@ -4,7 +4,6 @@ using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
 using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 namespace DinguPet
 {
@@ -169,11 +168,11 @@ namespace DinguPet
             timer = DinguAI.Current == null ? 0.2f : 0.5f;
             var sor = StartOfRound.Instance;
             if (sor == null) return;
-            var fy = Plugin.Unlockable;
+            var desbloqueavel = Plugin.Unlockable;
             // Stored means either the unlockable's storage flag or AutoParentToShip.disableObject.
             // Then, or with the ship off the ground, an awake Dingu is recalled to 1 unit right of
             // the altar.
-            bool guardada = (fy != null && fy.inStorage) || (ap != null && ap.disableObject);
+            bool guardada = (desbloqueavel != null && desbloqueavel.inStorage) || (ap != null && ap.disableObject);
             if (!NaveNoChao(sor) || guardada)
             {
                 // Reset so the "no NavMesh" message can be logged again on the next landing.
@@ -288,10 +287,10 @@ namespace DinguPet
                     if (NavMesh.SamplePosition(topoPos, out hit, raio, -1)) { ok = true; break; }
             }
             // a nave ainda desce: acorda A BORDO, fora da Company
-            else if (!ok && !sor.shipHasLanded && !EhCompany(sor) && PontoABordo(sor, out var idx, out var dir))
+            else if (!ok && !sor.shipHasLanded && !EhCompany(sor) && PontoABordo(sor, out var local, out var dir))
             {
                 var nave = sor.elevatorTransform;
-                var posMundo = nave.TransformPoint(idx);
+                var posMundo = nave.TransformPoint(local);
                 var proto = Plugin.DinguPrefab.GetComponent<NavMeshAgent>();
                 bool antes = proto != null && proto.enabled;
                 // The prefab's agent is switched off just for this Instantiate so the clone starts
@@ -301,7 +300,7 @@ namespace DinguPet
                 GameObject go;
                 try { go = Object.Instantiate(Plugin.DinguPrefab, posMundo, Quaternion.LookRotation(dir)); }
                 finally { if (proto != null) proto.enabled = antes; }
-                go.GetComponent<DinguAI>().PrepararBordo(idx);
+                go.GetComponent<DinguAI>().PrepararBordo(local);
                 go.GetComponent<NetworkObject>().Spawn(true);
                 // The next wake attempt comes no sooner than 3 s after a spawn.
                 proximaTentativa = Time.time + 3f;

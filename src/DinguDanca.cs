@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BepInEx.Logging;
 using GameNetcodeStuff;
 using UnityEngine;
 
@@ -167,12 +166,12 @@ public class DinguDanca : MonoBehaviour
         mudouEm = -1f;
         // The label holds the source and name, cut to 60 characters, and is empty when not
         // dancing.
-        string autor = agora ? info.fonte + " '" + (info.nome ?? "?") + "'" + (info.pose ? " (pose)" : "") + (info.anda ? " (anda)" : "") : "";
-        if (autor.Length > 60)
+        string descricao = agora ? info.fonte + " '" + (info.nome ?? "?") + "'" + (info.pose ? " (pose)" : "") + (info.anda ? " (anda)" : "") : "";
+        if (descricao.Length > 60)
         {
-            autor = autor.Substring(0, 60);
+            descricao = descricao.Substring(0, 60);
         }
-        ai.DancaServerRpc(chave, agora, autor);
+        ai.DancaServerRpc(chave, agora, descricao);
     }
 
     private void LateUpdate()

@@ -1,6 +1,5 @@
 using GameNetcodeStuff;
 using LethalCompanyInputUtils.Api;
-using UnityEngine;
 using UnityEngine.InputSystem;
 
 namespace DinguPet;

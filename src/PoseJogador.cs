@@ -71,14 +71,14 @@ public class PoseJogador
             foreach (Transform c in t) fila.Enqueue(c);
         }
         if (!spine) return null;
-        var q = new PoseJogador
+        var pose = new PoseJogador
         {
             quadril = spine, peito = A("spine.003"), cabeca = A("spine.004"),
             ombroE = A("arm.L_upper"), ombroD = A("arm.R_upper"),
             maoE = A("hand.L"), maoD = A("hand.R"),
             coxaE = A("thigh.L"), coxaD = A("thigh.R"), peE = A("foot.L"), peD = A("foot.R")
         };
-        return q.Completa ? q : null;
+        return pose.Completa ? pose : null;
     }
 
     /// <summary>Troca o corpo do jogador: o que foi memorizado não vale mais</summary>
