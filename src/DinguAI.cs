@@ -448,10 +448,10 @@ namespace DinguPet
             {
                 // Aboard, players in any direction count (emVolta true). After the first 5 s the
                 // nearest living player in the ship room is accepted as a fallback.
-                bool olhandoPraCima = Time.time - acordouEm < OlharEmVoltaSegundos;
+                bool olhandoEmVolta = Time.time - acordouEm < OlharEmVoltaSegundos;
                 var visto = PrimeiroAvistado(emVolta: true);
                 string por = "avistou ao acordar";
-                if (visto == null && !olhandoPraCima)
+                if (visto == null && !olhandoEmVolta)
                 {
                     visto = MaisProximoNaNave();
                     por = "ninguém à vista: o mais perto na nave";
@@ -742,7 +742,7 @@ namespace DinguPet
 
             if (guia == null)
             {
-                bool olhandoPraCima = Time.time - acordouEm < OlharEmVoltaSegundos;
+                bool olhandoEmVolta = Time.time - acordouEm < OlharEmVoltaSegundos;
                 PlayerControllerB escolhido;
                 string por;
                 // Once the dog has had a guide, it simply takes the nearest living player. Before
@@ -755,9 +755,9 @@ namespace DinguPet
                 }
                 else
                 {
-                    escolhido = PrimeiroAvistado(emVolta: olhandoPraCima);
-                    por = olhandoPraCima ? "avistou ao acordar" : "avistou primeiro";
-                    if (escolhido == null && !olhandoPraCima && isInsidePlayerShip)
+                    escolhido = PrimeiroAvistado(emVolta: olhandoEmVolta);
+                    por = olhandoEmVolta ? "avistou ao acordar" : "avistou primeiro";
+                    if (escolhido == null && !olhandoEmVolta && isInsidePlayerShip)
                     {
                         escolhido = MaisProximoNaNave();
                         por = "ninguém à vista: o mais perto na nave";
